@@ -1,0 +1,11 @@
+namespace DataCleaner.Core.Models;
+
+public enum DedupeStage
+{
+    Preparing,
+    GeneratingRuns,
+    MergingRuns,
+    Completed,
+    Cancelled,
+    Failed
+}
