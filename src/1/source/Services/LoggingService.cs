@@ -6,11 +6,13 @@ namespace DataCleaner.Core.Services;
 public sealed class LoggingService
 {
     private readonly string _logFilePath;
+    private readonly string _logDirectory;
     private readonly object _sync = new();
 
     public LoggingService(string logFilePath)
     {
-        _logFilePath = logFilePath;
+        _logFilePath = Path.GetFullPath(logFilePath);
+        _logDirectory = Path.GetDirectoryName(_logFilePath)!;
     }
 
     public void Info(string message) => Write("INFO", message);
@@ -22,9 +24,7 @@ public sealed class LoggingService
         string line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{level}] {message}{Environment.NewLine}";
         lock (_sync)
         {
-            string? directory = Path.GetDirectoryName(Path.GetFullPath(_logFilePath));
-            if (directory is not null)
-                Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(_logDirectory);
             File.AppendAllText(_logFilePath, line);
         }
     }
