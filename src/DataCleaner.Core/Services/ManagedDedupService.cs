@@ -64,11 +64,8 @@ internal sealed class ManagedDedupService
             progressState.FreeDiskBytes = GetFreeDiskBytes(tempDirectory);
             progress?.Report(progressState);
 
-            // Temp byte tracking
-            ulong currentTempBytes = 0;
-
             progressState.Stage = DedupeStage.GeneratingRuns;
-            (RunStatistics generationStats, currentTempBytes) = await GenerateRunsAsync(job, tempDirectory, runFiles, progressState, progress, cancellationToken).ConfigureAwait(false);
+            (RunStatistics generationStats, ulong currentTempBytes) = await GenerateRunsAsync(job, tempDirectory, runFiles, progressState, progress, cancellationToken).ConfigureAwait(false);
 
             progressState.Stage = DedupeStage.MergingRuns;
             progress?.Report(progressState);
@@ -300,7 +297,7 @@ internal sealed class ManagedDedupService
                 {
                     // Progress is reported every 10000 input lines, also
                     // for skipped empty lines
-                    stats.BytesRead += (ulong)(2);
+                    stats.BytesRead += 2;
                     progressState.BytesRead = stats.BytesRead;
                     if (stats.InputLines % 10000 == 0)
                     {
@@ -850,8 +847,7 @@ internal sealed class ManagedDedupService
             if (!fi.Exists)
                 return 0;
 
-            ulong size = (ulong)fi.Length;
-            freedBytes = size;
+            freedBytes = (ulong)fi.Length;
 
             try
             {
