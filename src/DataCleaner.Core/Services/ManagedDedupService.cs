@@ -267,8 +267,8 @@ internal sealed class ManagedDedupService
         List<LineRecord> records = new(1024);
         ArrayPool<char> pool = ArrayPool<char>.Shared;
 
-        // Shared UTF-8 encoder for run file serialization
-        var encoder = new UTF8Encoding(false);
+        // Shared UTF-8 encoding for run file serialization
+        var runEncoding = new UTF8Encoding(false);
 
         foreach (string inputFile in job.InputFiles)
         {
@@ -337,7 +337,7 @@ internal sealed class ManagedDedupService
 
                 if (targetBytes <= 0)
                 {
-                    string path = await WriteRunAsync(records, tempDirectory, encoder, cancellationToken).ConfigureAwait(false);
+                    string path = await WriteRunAsync(records, tempDirectory, runEncoding, cancellationToken).ConfigureAwait(false);
                     ulong fileSize = (ulong)new FileInfo(path).Length;
                     tempBytes += fileSize;
                     runFiles.Add(path);
@@ -356,7 +356,7 @@ internal sealed class ManagedDedupService
 
         if (records.Count > 0)
         {
-            string path = await WriteRunAsync(records, tempDirectory, encoder, cancellationToken).ConfigureAwait(false);
+            string path = await WriteRunAsync(records, tempDirectory, runEncoding, cancellationToken).ConfigureAwait(false);
             ulong fileSize = (ulong)new FileInfo(path).Length;
             tempBytes += fileSize;
             runFiles.Add(path);
@@ -414,7 +414,7 @@ internal sealed class ManagedDedupService
         CancellationToken cancellationToken)
     {
         MergeStatistics stats = new();
-        var encoder = new UTF8Encoding(false);
+        var runEncoding = new UTF8Encoding(false);
         TempBytesTracker tempTracker = new(initialTempBytes);
         int fanIn = Math.Max(2, job.MergeFanIn);
 
@@ -468,7 +468,7 @@ internal sealed class ManagedDedupService
                     // ── Bounded group merge ──
                     var group = currentLevel.GetRange(i, count);
                     var mergedPath = await MergeGroupIntoBinaryAsync(
-                        group, tempDirectory, encoder, job.CaseSensitive,
+                        group, tempDirectory, runEncoding, job.CaseSensitive,
                         tempTracker, allTempFiles, mergeLevel, groupIndex++,
                         cancellationToken).ConfigureAwait(false);
 
@@ -506,14 +506,14 @@ internal sealed class ManagedDedupService
                 {
                     // Single file remaining — direct write (no k-way merge needed)
                     await FinalPassSingleFileAsync(
-                        currentLevel[0], writer, encoder, job, stats,
+                        currentLevel[0], writer, runEncoding, job, stats,
                         tempTracker, allTempFiles,
                         progressState, bytesReadSoFar, progress, cancellationToken).ConfigureAwait(false);
                 }
                 else if (currentLevel.Count > 1)
                 {
                     await FinalPassKWayAsync(
-                        currentLevel, writer, encoder, job.CaseSensitive,
+                        currentLevel, writer, runEncoding, job.CaseSensitive,
                         stats, tempTracker, allTempFiles,
                         mergeLevel,
                         progressState, bytesReadSoFar, progress,
